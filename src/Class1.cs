@@ -44,7 +44,7 @@ namespace AlveRen.Updater
             if (SeRequiereActualizacion(appName))
             {
                 if (string.IsNullOrWhiteSpace(exeName))
-                    exeName = AppLocation.Replace(DirPath + "\\", null);
+                    exeName = Path.GetFileName(AppLocation);
                 // Arguments are separated by spaces, so spaces in the folder are replaced with '*'
                 // to keep it one argument. appName and exeName are passed unchanged.
                 var arguments = $"{DirPath.Replace(" ", "*")} {appName} {exeName} {RemoteVersion} {(modoOculto ? "hide" : "show")}";
