@@ -8,11 +8,12 @@ class Program
     {
         string app = args[0];
         Console.WriteLine("GetLocalVersion: " + VersionControl.GetLocalVersion(app));
-        Console.WriteLine("GetBetaMode: " + VersionControl.GetBetaMode(app));
+        bool beta = VersionControl.GetBetaMode(app);
+        Console.WriteLine("GetBetaMode: " + beta);
         Console.WriteLine("GetRemoteVersion: " + VersionControl.GetRemoteVersion(app));
         Console.WriteLine("RemoteVersion: " + VersionControl.RemoteVersion);
         Console.WriteLine("SeRequiereActualizacion: " + VersionControl.SeRequiereActualizacion(app));
-        foreach (var archivo in VersionControl.GetListFilesLastVersion(app, VersionControl.GetBetaMode(app)))
+        foreach (var archivo in VersionControl.GetListFilesLastVersion(app, beta))
             Console.WriteLine($"GetListFilesLastVersion: {archivo.Nombre} {archivo.Version} {archivo.Size} {archivo.MD5}");
         Console.WriteLine("GetComputerId: " + VersionControl.GetComputerId());
         Console.WriteLine("getHardwareInfo: " + SystemInfo.getHardwareInfo());

@@ -115,7 +115,7 @@ namespace AlveRen.Updater.Tests
         static string ExpectedHardware()
         {
             string cpu = Run("lscpu", "").Split('\n').First(line => line.StartsWith("Model name:")).Substring("Model name:".Length).Trim();
-            long memKb = long.Parse(File.ReadAllLines("/proc/meminfo").First(line => line.StartsWith("MemTotal:")).Split(' ').Reverse().ElementAt(1));
+            long memKb = long.Parse(File.ReadAllLines("/proc/meminfo").First(line => line.StartsWith("MemTotal:")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
             string os = File.ReadAllLines("/etc/os-release").First(line => line.StartsWith("PRETTY_NAME=")).Substring("PRETTY_NAME=".Length).Trim('"');
             return $"{{\"CPU\":\"{cpu.Replace(",", "")}\",\"RAM\":\"{(decimal)memKb * 1024 / 1024 / 1024}\",\"SO\":\"{os.Replace(",", "")};64-bit;\"}}";
         }

@@ -10,10 +10,12 @@ var app = builder.Build();
 string data = Path.GetFullPath(builder.Configuration["data"] ?? throw new ArgumentException("--data <folder> is required"));
 var gate = new object();
 
+string Channel(string? appName, string? beta) => Path.Combine(data, appName ?? "", beta == "True" ? "beta" : "stable");
+
 // The highest version folder of the app's channel, or null when the app or channel is unknown.
 string? LastVersion(string? appName, string? beta)
 {
-    var channel = Path.Combine(data, appName ?? "", beta == "True" ? "beta" : "stable");
+    var channel = Channel(appName, beta);
     if (string.IsNullOrEmpty(appName) || !Directory.Exists(channel))
         return null;
     return Directory.GetDirectories(channel).Select(Path.GetFileName)
@@ -27,8 +29,7 @@ getData.MapGet("/getListFilesAndSizeAndMD5Beta", (string? appName, string? beta)
     var version = LastVersion(appName, beta);
     if (version == null)
         return "error";
-    var folder = Path.Combine(data, appName!, beta == "True" ? "beta" : "stable", version);
-    return string.Join(";", Directory.GetFiles(folder).OrderBy(f => f).Select(file =>
+    return string.Join(";", Directory.GetFiles(Path.Combine(Channel(appName, beta), version)).OrderBy(f => f).Select(file =>
         $"{Path.GetFileName(file)},{version},{new FileInfo(file).Length},{Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(file)))}"));
 });
 getData.MapGet("/getNextComputerId", () =>
