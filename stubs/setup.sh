@@ -7,10 +7,11 @@ cd "$(dirname "$0")"
 run=$PWD/.run
 mkdir -p "$run"
 
-# A certificate authority, trusted system-wide (update-ca-certificates also feeds Mono's store),
+# A certificate authority, trusted system-wide (update-ca-certificates also feeds Mono's store, which
+# takes one authority per name: each checkout names its own),
 # and a certificate for updates.example signed by it.
 if [ ! -f "$run/server.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=AlveRen Updater test CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=AlveRen Updater test CA $(date +%s%N)" \
     -keyout "$run/ca.key" -out "$run/ca.crt" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=updates.example" -keyout "$run/server.key" -out "$run/server.csr" 2>/dev/null
   openssl x509 -req -in "$run/server.csr" -CA "$run/ca.crt" -CAkey "$run/ca.key" -CAcreateserial -days 3650 \
