@@ -38,9 +38,12 @@ namespace AlveRen.Updater.Tests
         }
 
         [Fact]
-        public void RemoteVersionFollowsTheChannel()
+        public void RemoteVersionFollowsTheChannelAndReportsTheMachine()
         {
+            var reports = Path.Combine(DataFolder(), "reports.txt");
+            int reported = File.Exists(reports) ? File.ReadAllLines(reports).Length : 0;
             Assert.Equal(new Version("1.0.0.0"), VersionControl.GetRemoteVersion(App));
+            Assert.Equal(reported + 1, File.ReadAllLines(reports).Length);
             Assert.Equal("1.0.0.0", VersionControl.RemoteVersion);
             File.WriteAllText(Path.Combine(VersionControl.DirPath, App + ".beta"), "1");
             Assert.Equal(new Version("1.1.0.0"), VersionControl.GetRemoteVersion(App));
