@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Text;
 using Microsoft.Win32;
 using Xunit;
 
@@ -24,9 +23,10 @@ namespace AlveRen.Updater.Tests
             }
         }
 
-        static string DataFolder([CallerFilePath] string here = null)
+        // Where the service keeps the reports it receives.
+        static string ReportsFile([CallerFilePath] string here = null)
         {
-            return Path.Combine(Path.GetDirectoryName(here), "..", "stubs", "data");
+            return Path.Combine(Path.GetDirectoryName(here), "..", "stubs", "data", "reports.txt");
         }
 
         static string Run(string fileName, string arguments)
@@ -40,7 +40,7 @@ namespace AlveRen.Updater.Tests
         [Fact]
         public void RemoteVersionFollowsTheChannelAndReportsTheMachine()
         {
-            var reports = Path.Combine(DataFolder(), "reports.txt");
+            var reports = ReportsFile();
             int reported = File.Exists(reports) ? File.ReadAllLines(reports).Length : 0;
             Assert.Equal(new Version("1.0.0.0"), VersionControl.GetRemoteVersion(App));
             Assert.Equal(reported + 1, File.ReadAllLines(reports).Length);
@@ -128,7 +128,7 @@ namespace AlveRen.Updater.Tests
         {
             VersionControl.SetLocalVersion(App, "1.0.0.0");
             string reply = VersionControl.ReportActivity(App);
-            var reports = File.ReadAllLines(Path.Combine(DataFolder(), "reports.txt"));
+            var reports = File.ReadAllLines(ReportsFile());
             Assert.Equal(reports.Length.ToString(), reply);
             Assert.Equal($"{VersionControl.GetComputerId()}|{Environment.UserName}|{Environment.MachineName}|{ExpectedHardware()}|{App}|1.0.0.0", reports.Last());
         }

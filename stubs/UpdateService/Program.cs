@@ -44,22 +44,23 @@ getData.MapGet("/getNextComputerId", () =>
 });
 app.MapPost("/AppControl/App/SetData.asmx/postReportComputer", async (HttpRequest request) =>
 {
-    string[] fields;
+    string report;
     try
     {
         var body = await JsonSerializer.DeserializeAsync<JsonElement>(request.Body);
-        fields = Encoding.UTF8.GetString(Convert.FromBase64String(body.GetProperty("data").GetString()!)).Split('|');
+        report = Encoding.UTF8.GetString(Convert.FromBase64String(body.GetProperty("data").GetString()!));
     }
     catch (Exception e) when (e is JsonException or FormatException or KeyNotFoundException or InvalidOperationException)
     {
         return Results.BadRequest();
     }
-    if (fields.Length != 6)
+    // computerId|user|machine|hardware|app|version
+    if (report.Split('|').Length != 6)
         return Results.BadRequest();
     lock (gate)
     {
         var reports = Path.Combine(data, "reports.txt");
-        File.AppendAllLines(reports, [string.Join("|", fields)]);
+        File.AppendAllLines(reports, [report]);
         return Results.Text(File.ReadLines(reports).Count().ToString());
     }
 });
