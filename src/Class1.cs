@@ -46,19 +46,21 @@ namespace AlveRen.Updater
                 if (string.IsNullOrWhiteSpace(exeName))
                     exeName = Path.GetFileName(AppLocation);
                 // Arguments are separated by spaces, so spaces in the folder are replaced with '*'
-                // to keep it one argument. appName and exeName are passed unchanged.
-                var arguments = $"{DirPath.Replace(" ", "*")} {appName} {exeName} {RemoteVersion} {(modoOculto ? "hide" : "show")}";
+                // to keep it one argument. appName and exeName are quoted for the same reason.
+                var arguments = $"{DirPath.Replace(" ", "*")} \"{appName}\" \"{exeName}\" {RemoteVersion} {(modoOculto ? "hide" : "show")}";
                 Console.WriteLine(arguments);
                 if (esperarTermina)
                 {
-                    Process proc = Process.Start(UpdaterLocation, arguments);
-                    // Waits at most 300000 ms (5 minutes), then returns even if the updater is
-                    // still running.
-                    proc.WaitForExit(300000);
+                    using (Process proc = Process.Start(UpdaterLocation, arguments))
+                    {
+                        // Waits at most 300000 ms (5 minutes), then returns even if the updater is
+                        // still running.
+                        proc.WaitForExit(300000);
+                    }
                 }
                 else
                 {
-                    Process.Start(UpdaterLocation, arguments);
+                    Process.Start(UpdaterLocation, arguments)?.Dispose();
                 }
             }
         }
@@ -115,7 +117,11 @@ namespace AlveRen.Updater
             }
             catch (Exception)
             {
-                File.WriteAllText(path, "0.0.0.0");
+                try
+                {
+                    File.WriteAllText(path, "0.0.0.0");
+                }
+                catch (Exception) { }
                 localVersion = "0.0.0.0";
             }
             if (localVersion != null)
@@ -147,7 +153,7 @@ namespace AlveRen.Updater
             }
             catch
             {
-                File.Create(path);
+                File.Create(path).Dispose();
                 File.WriteAllText(path, version);
             }
         }
@@ -252,7 +258,7 @@ namespace AlveRen.Updater
             }
             else
             {                
-                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DevCenter");
+                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DevCenter").Close();
                 
                 // Retries after creating the key, so the next call finds it and takes the branch
                 // above.
@@ -339,8 +345,9 @@ namespace AlveRen.Updater
         public static String getOperatingSystemInfo()
         {
             string OsName = "";
-            var m_ins = new System.Management.ManagementObjectSearcher("select * from Win32_OperatingSystem");
-            foreach (System.Management.ManagementObject o in m_ins.Get())
+            using (var m_ins = new System.Management.ManagementObjectSearcher("select * from Win32_OperatingSystem"))
+            using (var m_res = m_ins.Get())
+            foreach (System.Management.ManagementObject o in m_res)
             {
                 if (o["Caption"] != null)
                 {
@@ -367,6 +374,7 @@ namespace AlveRen.Updater
             RegistryKey pKey = Registry.LocalMachine.OpenSubKey("Hardware\\Description\\System\\CentralProcessor\\0", RegistryKeyPermissionCheck.ReadSubTree);
             
             //Get Value of ProcessorNameString
+            using (pKey)
             if(pKey != null)
             {
                 if (pKey.GetValue("ProcessorNameString") != null)
@@ -382,8 +390,8 @@ namespace AlveRen.Updater
         {
             decimal totalCapacity = 0;
             string ramSize = string.Empty;
-            System.Management.ManagementClass myClass = new System.Management.ManagementClass("Win32_PhysicalMemory");
-            System.Management.ManagementObjectCollection myCollection = myClass.GetInstances();
+            using (System.Management.ManagementClass myClass = new System.Management.ManagementClass("Win32_PhysicalMemory"))
+            using (System.Management.ManagementObjectCollection myCollection = myClass.GetInstances())
             foreach (System.Management.ManagementObject obj in myCollection)
             {
                 totalCapacity += System.Convert.ToDecimal(obj.Properties["Capacity"].Value);

@@ -38,6 +38,17 @@ namespace AlveRen.Updater.Tests
             Assert.Equal("0.0.0.0", File.ReadAllText(VersionFile));
             VersionControl.SetLocalVersion(App, "2.3.4.5");
             Assert.Equal(new Version("2.3.4.5"), VersionControl.GetLocalVersion(App));
+            // A version file that can be neither read nor written still gives 0.0.0.0.
+            File.Delete(VersionFile);
+            Directory.CreateDirectory(VersionFile);
+            try
+            {
+                Assert.Equal(new Version("0.0.0.0"), VersionControl.GetLocalVersion(App));
+            }
+            finally
+            {
+                Directory.Delete(VersionFile);
+            }
         }
 
         [Fact]

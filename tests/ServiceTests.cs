@@ -147,6 +147,10 @@ namespace AlveRen.Updater.Tests
                 Assert.Contains("AlveRen.Updater: Demo", Run("mono", example));
                 Assert.Equal("1.0.0.0", File.ReadAllText(Path.Combine(folder, App + ".version")));
                 Assert.DoesNotContain("AlveRen.Updater: Demo", Run("mono", example));
+                // An executable whose name holds a space reaches the updater as one argument.
+                File.Delete(Path.Combine(folder, App + ".version"));
+                File.Copy(Path.Combine(folder, "Example.exe"), Path.Combine(folder, "Example App.exe"));
+                Assert.Contains("AlveRen.Updater: Demo (Example App.exe)", Run("mono", $"\"{Path.Combine(folder, "Example App.exe")}\" {App}"));
             }
             finally
             {

@@ -2,6 +2,7 @@
 // library calls, answering Win32_OperatingSystem and Win32_PhysicalMemory from this machine.
 // Built by stubs/setup.sh, delay-signed with the public key of Mono's copy so the library binds to it.
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -10,7 +11,7 @@ using System.Reflection;
 
 namespace System.Management
 {
-    public class ManagementBaseObject
+    public class ManagementBaseObject : Component
     {
         readonly Dictionary<string, object> values;
         internal ManagementBaseObject(Dictionary<string, object> values) { this.values = values; }
@@ -30,7 +31,7 @@ namespace System.Management
         public ManagementObjectCollection GetInstances() { return new ManagementObjectCollection(className); }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : Component
     {
         readonly string query;
         public ManagementObjectSearcher(string queryString) { query = queryString; }
@@ -51,7 +52,7 @@ namespace System.Management
         public object Value { get; private set; }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         readonly List<ManagementBaseObject> objects = new List<ManagementBaseObject>();
 
@@ -74,6 +75,8 @@ namespace System.Management
                 throw new NotSupportedException("Not served by this stand-in: " + className);
             objects.Add(new ManagementObject(properties));
         }
+
+        public void Dispose() { }
 
         public ManagementObjectEnumerator GetEnumerator() { return new ManagementObjectEnumerator(objects.GetEnumerator()); }
 
