@@ -344,28 +344,28 @@ namespace AlveRen.Updater
         }
         public static String getOperatingSystemInfo()
         {
-            string OsName = "";
-            using (var m_ins = new System.Management.ManagementObjectSearcher("select * from Win32_OperatingSystem"))
-            using (var m_res = m_ins.Get())
-            foreach (System.Management.ManagementObject o in m_res)
+            string osName = "";
+            using (var searcher = new System.Management.ManagementObjectSearcher("select * from Win32_OperatingSystem"))
+            using (var results = searcher.Get())
+            foreach (System.Management.ManagementObject o in results)
             {
                 if (o["Caption"] != null)
                 {
-                    OsName += o["Caption"].ToString() + ";"; //eg Microsoft Windows 7 Professional 
+                    osName += o["Caption"].ToString() + ";"; //eg Microsoft Windows 7 Professional 
                 }
                 if (o["OSArchitecture"] != null)
                 {
-                    OsName += o["OSArchitecture"].ToString() + ";"; //eg 32-bit
+                    osName += o["OSArchitecture"].ToString() + ";"; //eg 32-bit
                 }
                 if (o["CSDVersion"] != null)
                 {
-                    OsName += o["CSDVersion"].ToString();// eg Service Pack 1 
+                    osName += o["CSDVersion"].ToString();// eg Service Pack 1 
                 }
 
                 
             }
             // Format is "Caption;Architecture;CSDVersion", each part added only if present.
-            return OsName;
+            return osName;
         }
         //Get Processor Information
         public static string getProcessorName()
@@ -390,9 +390,9 @@ namespace AlveRen.Updater
         {
             decimal totalCapacity = 0;
             string ramSize = string.Empty;
-            using (System.Management.ManagementClass myClass = new System.Management.ManagementClass("Win32_PhysicalMemory"))
-            using (System.Management.ManagementObjectCollection myCollection = myClass.GetInstances())
-            foreach (System.Management.ManagementObject obj in myCollection)
+            using (System.Management.ManagementClass memoryClass = new System.Management.ManagementClass("Win32_PhysicalMemory"))
+            using (System.Management.ManagementObjectCollection memoryModules = memoryClass.GetInstances())
+            foreach (System.Management.ManagementObject obj in memoryModules)
             {
                 totalCapacity += System.Convert.ToDecimal(obj.Properties["Capacity"].Value);
             }
