@@ -189,9 +189,7 @@ namespace AlveRen.Updater
                 // The body is sent exactly as given. The caller must pass valid JSON.
                 using (var streamWriter = new StreamWriter(request.GetRequestStream()))
                 {
-                    string json = data;
-
-                    streamWriter.Write(json);
+                    streamWriter.Write(data);
                     streamWriter.Flush();
                     streamWriter.Close();
                 }
@@ -389,7 +387,6 @@ namespace AlveRen.Updater
         public static string GetRAM()
         {
             decimal totalCapacity = 0;
-            string ramSize = string.Empty;
             using (System.Management.ManagementClass memoryClass = new System.Management.ManagementClass("Win32_PhysicalMemory"))
             using (System.Management.ManagementObjectCollection memoryModules = memoryClass.GetInstances())
             foreach (System.Management.ManagementObject obj in memoryModules)
